@@ -18,8 +18,8 @@ namespace KNmIndemBD
     public class KNmIndem : IKNmIndem, IAppServer, IDisposable
     {
         /// <summary>
-        /// Channel to the session-based service; it is replaced on every reconnect, and earlier
-        /// channels are not closed.
+        /// Channel to the session-based service; it is replaced on every reconnect, and the earlier
+        /// channel is aborted.
         /// </summary>
         private IKNmIndemWCF com = null;
         /// <summary>
@@ -44,9 +44,8 @@ namespace KNmIndemBD
             // Re-creating the channel depends on g_valueA and g_valueB; if Set_Appserver was never
             // called these are null and the wrapper receives nulls.
             Set_Appserver(g_valueA, g_valueB);
-            // ProgramLogin swallows CommunicationException and TimeoutException and returns 0 for
-            // them, so a failed re-login here does not throw; only a return of 1 is treated as a
-            // login failure, and the retry that follows then runs on the new channel.
+            // ProgramLogin swallows CommunicationException and TimeoutException and returns 1 for
+            // them, so a failed re-login is reported here like any other login failure.
             int i = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (i == 1)
             {
@@ -58,6 +57,10 @@ namespace KNmIndemBD
         {
             g_valueA = valueA;
             g_valueB = valueB;            
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             // The service contract requires a session, so each new channel starts a new server
             // session, and any server-side login state has to be rebuilt through ProgramLogin.
             com = new ServiceWrapper<IKNmIndemWCF>(valueA,valueB).Channel;
@@ -101,17 +104,11 @@ namespace KNmIndemBD
                     return DBNull.Value;
                 }
             }
-            catch(TimeoutException)
+            catch(TimeoutException e)
             {
-                // Timeouts are retried the same way as communication faults for this call, unlike
-                // AS_DataRequest and the other read calls, which report the inactivity message
-                // instead.
-                InicializaServer();
-                ovalue = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (ovalue == null)
-                {
-                    return DBNull.Value;
-                }
+                // The server may have applied the updates before the timeout, so they are not sent
+                // again; the caller gets the inactivity message, as with AS_DataRequest.
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -342,17 +339,17 @@ namespace KNmIndemBD
             }
             catch (CommunicationException ex)
             {
-                // Connection failures are reported through the return value and p_txtError instead
-                // of throwing, so callers that only check for 1 treat them as success.
+                // Connection failures are reported as a failed login, through the return value and
+                // p_txtError instead of throwing.
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException ex)
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (Exception e)
             {
@@ -553,13 +550,10 @@ namespace KNmIndemBD
                 return i;
 
             }
-            catch(TimeoutException)
+            catch(TimeoutException ex)
             {
-                InicializaServer();
-                pdataIN = (object[])pDataIN;
-                int i = com.EjecutarSQL(pdataIN, out pdataOUt, out pStError);
-                pDataOUT = pdataOUt;
-                return i;
+                // The server may have run the statement before the timeout, so it is not run again.
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using Xunit;
 
@@ -257,6 +259,30 @@ namespace KNmIndemBD.Tests
             Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", e.Message);
             Assert.Throws<COMException>(() => execute.AS_Execute("", "SELECT 1", ref parameters, ref owner));
             Assert.DoesNotContain(Lines("caida_ejecutar"), line => line.Contains("AS_Execute"));
+        }
+
+        [Fact]
+        public void TimedOutWritesAreNotSentAgain()
+        {
+            KNmIndem indem = WithTable("lenta");
+            // Every insert into lenta keeps the server busy for about a second.
+            Sql(indem, "CREATE TABLE lenta_base (N INTEGER)");
+            Sql(indem, "WITH RECURSIVE n(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM n WHERE x < 500) INSERT INTO lenta_base SELECT x FROM n");
+            Sql(indem, "CREATE TRIGGER lenta_lenta AFTER INSERT ON lenta BEGIN SELECT COUNT(*) FROM lenta_base a, lenta_base b, lenta_base c; END");
+            KNmIndem sql = Login("lenta_sql", port);
+            KNmIndem updates = Login("lenta_cambios", port);
+            FieldInfo channel = typeof(KNmIndem).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance);
+            ((IContextChannel)channel.GetValue(sql)).OperationTimeout = TimeSpan.FromMilliseconds(200);
+            ((IContextChannel)channel.GetValue(updates)).OperationTimeout = TimeSpan.FromMilliseconds(200);
+
+            object dataOut;
+            string error;
+            COMException e = Assert.Throws<COMException>(() => sql.EjecutarSQL(new object[] { "INSERT INTO lenta VALUES (?1, ?2)", 3, "Eva" }, out dataOut, out error));
+            Assert.StartsWith(typeof(TimeoutException).FullName, e.Message);
+            object owner = null;
+            int errorCount;
+            Assert.Throws<COMException>(() => updates.AS_ApplyUpdates("lenta", new object[] { new object[] { 4, "Juan" } }, -1, out errorCount, ref owner));
+            Assert.Equal(new object[] { new object[] { 4L } }, Sql(indem, "SELECT COUNT(*) FROM lenta"));
         }
     }
 }
