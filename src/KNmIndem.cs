@@ -134,8 +134,8 @@ namespace KNmIndemBD
             }
             object[] olst;
             // A single scalar parameter is wrapped as { value } so the contract always receives an
-            // array; the DBNull test here is redundant after the replacement above.
-            if (Params is object[] && !(Params is System.DBNull))
+            // array.
+            if (Params is object[])
             {
                 olst = (object[])Params;
             }
@@ -326,9 +326,8 @@ namespace KNmIndemBD
                 // The input is stored before the cast so reconnects can log in again with the same
                 // credentials payload, even if this call fails afterwards.
                 g_data_in = p_data_in;
-                object[] pdata_in = (object[])p_data_in;
                 object[] pdata_out;
-                int i = com.ProgramLogin(pdata_in, out pdata_out, out p_txtError);
+                int i = com.ProgramLogin((object[])p_data_in, out pdata_out, out p_txtError);
                 p_data_out = pdata_out;
                 return i;
 
@@ -450,9 +449,8 @@ namespace KNmIndemBD
         {
             try
             {
-                object[] parrPrograma = (object[])pArrPrograma;
                 object[] pdata;
-                com.BuscarPathProgramaArreglo(parrPrograma, pStParams, pStTipUsua, pStCodUsua, out pdata);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out pdata);
                 pDataOUT = pdata;
             }
             catch (FaultException ex)
@@ -477,9 +475,7 @@ namespace KNmIndemBD
         {
             try
             {
-                object[] pdataIN = (object[])pDataIN;
-                int i = com.GenerarRMT(pdataIN);
-                return i;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -503,8 +499,7 @@ namespace KNmIndemBD
         {
             try
             {
-                object[] pdataIN = (object[])pDataIN;
-                com.AsignaEmpresa(pdataIN);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -526,13 +521,11 @@ namespace KNmIndemBD
 
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
-            object[] pdataIN;
-            object[] pdataOUt;
+            object[] pdataout;
             try
             {
-                pdataIN = (object[])pDataIN;
-                int i = com.EjecutarSQL(pdataIN, out pdataOUt, out pStError);
-                pDataOUT = pdataOUt;
+                int i = com.EjecutarSQL((object[])pDataIN, out pdataout, out pStError);
+                pDataOUT = pdataout;
                 return i;
             }
             catch (FaultException ex)
@@ -542,11 +535,9 @@ namespace KNmIndemBD
             catch(CommunicationException)
             {
                 InicializaServer();
-                // The cast is repeated because pdataIN is not definitely assigned in the catch
-                // block; the retry sends the same array as the first attempt.
-                pdataIN = (object[])pDataIN;
-                int i = com.EjecutarSQL(pdataIN, out pdataOUt, out pStError);
-                pDataOUT = pdataOUt;
+                // The retry sends the same array as the first attempt.
+                int i = com.EjecutarSQL((object[])pDataIN, out pdataout, out pStError);
+                pDataOUT = pdataout;
                 return i;
 
             }
