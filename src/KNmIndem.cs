@@ -26,7 +26,7 @@ namespace KNmIndemBD
         /// Text shown to the COM caller when a call fails on inactivity or communication without a
         /// retry, appended after the exception type name.
         /// </summary>
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         object g_data_in;
         object g_data_out;
@@ -108,7 +108,7 @@ namespace KNmIndemBD
             {
                 // The server may have applied the updates before the timeout, so they are not sent
                 // again; the caller gets the inactivity message, as with AS_DataRequest.
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -208,7 +208,7 @@ namespace KNmIndemBD
             {
                 // On timeout this call does not reconnect; the caller gets the exception type name
                 // plus the inactivity message and is expected to log in again.
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -233,7 +233,7 @@ namespace KNmIndemBD
             }
             catch(TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -258,7 +258,7 @@ namespace KNmIndemBD
             }
             catch(TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -283,7 +283,7 @@ namespace KNmIndemBD
             }
             catch(TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -309,7 +309,7 @@ namespace KNmIndemBD
             }
             catch(TimeoutException e)
             {
-                throw new COMException(e.GetType().FullName + Message);
+                throw new COMException(e.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -385,11 +385,11 @@ namespace KNmIndemBD
             {
                 // Generic does not reconnect; both communication and timeout errors are reported
                 // with the inactivity message.
-                throw new COMException(cex.GetType().FullName + Message);
+                throw new COMException(cex.GetType().FullName + InactivityMessage);
             }
             catch(TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -409,11 +409,11 @@ namespace KNmIndemBD
             }
             catch(CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch(TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -433,11 +433,11 @@ namespace KNmIndemBD
             }
             catch(CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch(TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -459,11 +459,11 @@ namespace KNmIndemBD
             }
             catch(CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch(TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -483,11 +483,11 @@ namespace KNmIndemBD
             }
             catch(CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch(TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -507,11 +507,11 @@ namespace KNmIndemBD
             }
             catch(CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch(TimeoutException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -544,7 +544,7 @@ namespace KNmIndemBD
             catch(TimeoutException ex)
             {
                 // The server may have run the statement before the timeout, so it is not run again.
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
